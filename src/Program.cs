@@ -12,9 +12,13 @@ namespace Uninstall
             CheckGuidInRegistry();
 
             var enumOutput = RunCommand("/enum-drivers");
-            // Null when no package has this original name; the delete call then runs with no
-            // package argument.
+            // Null when no package has this original name; nothing is then deleted.
             var deletionTarget = GetPublishedName(enumOutput, "wdi.inf");
+            if (deletionTarget == null)
+            {
+                Console.WriteLine("Not found: wdi.inf");
+                return;
+            }
 
             try
             {
