@@ -36,8 +36,8 @@ namespace Uninstall
         private static string RunCommand(string arguments)
         {
             // A 32-bit process on 64-bit Windows is redirected from System32 to SysWOW64;
-            // Sysnative reaches the 64-bit pnputil instead.
-            string pnputilPath = Environment.Is64BitProcess
+            // Sysnative reaches the 64-bit pnputil instead. 32-bit Windows has no Sysnative.
+            string pnputilPath = Environment.Is64BitProcess || !Environment.Is64BitOperatingSystem
                 ? @"C:\Windows\System32\pnputil.exe"
                 : @"C:\Windows\Sysnative\pnputil.exe";
 
